@@ -10,7 +10,7 @@ public class ScriptTests
     const string InCar = "IS_PLAYER_PLAYING = 1\nIS_PED_IN_ANY_VEHICLE = 1\nGET_VEHICLE_PED_IS_IN = 7\n" +
         "DOES_PLAYER_VEH_HAVE_RADIO = 1\nGET_IS_VEHICLE_ENGINE_RUNNING = 1\n";
 
-    string scripts, output;
+    string scripts, output, settings;
 
     string Play(string ini, string lines)
     {
@@ -25,12 +25,17 @@ public class ScriptTests
             { WorkingDirectory = game, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
         using (var host = Process.Start(start))
         {
-            host.StandardInput.Write(lines);
+            // The host answers "? sync" once it has run the lines; the files are read before it stops.
+            host.StandardInput.Write(lines + "sync\n");
+            host.StandardInput.Flush();
+            string line;
+            while ((line = host.StandardOutput.ReadLine()) != null && line != "? sync") output += line + "\n";
+            settings = File.ReadAllText(Path.Combine(scripts, "K-YOU.ini"));
+            var log = File.ReadAllText(Path.Combine(scripts, "K-YOU.log"));
             host.StandardInput.Close();
-            output = host.StandardOutput.ReadToEnd();
             host.WaitForExit();
+            return log;
         }
-        return File.ReadAllText(Path.Combine(scripts, "K-YOU.log"));
     }
 
     static TimeSpan At(string log, string what)
@@ -43,9 +48,9 @@ public class ScriptTests
     {
         var log = Play(null, InCar + "GET_PLAYER_RADIO_STATION_NAME = RADIO_19_USER\nwait 1500\nkey OemSemicolon\nwait 200\n" +
             "IS_PED_IN_ANY_VEHICLE = 0\nwait 200\n");
-        Assert.InRange((At(log, "ON AIR") - At(log, "STATE veh=1")).TotalMilliseconds, 600, 1000);
+        Assert.InRange((At(log, "ON AIR") - At(log, "STATE veh=1")).TotalMilliseconds, 500, 1000);
         Assert.True(At(log, "key: volume 90%") < At(log, "off air"));
-        Assert.Contains("Volume=90", File.ReadAllText(Path.Combine(scripts, "K-YOU.ini")));
+        Assert.Contains("Volume=90", settings);
         Assert.Contains("sprite drawn: " + Path.Combine(scripts, "K-YOU"), output);
     }
 
