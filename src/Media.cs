@@ -88,7 +88,7 @@ internal class Media
             string why = Why();
             if (why != lastWhy) log(why == null ? "media: playing" : "media: paused (" + why + ")");
             lastWhy = why;
-            bool on = why == null && songs.Count > 0;
+            bool on = why == null;
             if (on && (output == null || played && output.PlaybackState == PlaybackState.Stopped))
             {
                 if (output != null) index++;      // the song is over: the next, round the list
@@ -117,6 +117,7 @@ internal class Media
         var key = Input.PauseKeyDown();
         if (key != null) { pauseKey = key; pauseKeyAt = now; }
         if (!want) return "off air";
+        if (songs.Count == 0) return "no songs";
         if (userPaused) return "play/pause";
         if (now - beat > 500) return "game not ticking";
         if (cfg.PauseOnAltTab && !Input.GameFocused()) return "Alt+Tab";

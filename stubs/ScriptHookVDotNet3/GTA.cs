@@ -72,7 +72,7 @@ namespace GTA.Native
             string answer;
             if (!Answers.TryGetValue(Line(hash, arguments), out answer) && !Answers.TryGetValue(Name(hash), out answer))
                 return default(T);
-            if (typeof(T) == typeof(bool)) return (T)(object)(answer == "1" || answer.Equals("true", StringComparison.OrdinalIgnoreCase));
+            if (typeof(T) == typeof(bool)) return (T)(object)(answer == "1");
             return (T)Convert.ChangeType(answer, typeof(T));
         }
 
