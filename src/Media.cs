@@ -27,7 +27,7 @@ internal class Media
     AudioFileReader reader;
     WaveOutEvent output;
     int index, pauseKeyAt;
-    bool userPaused, played;
+    bool userPaused;
     string pauseKey, lastWhy = "off air";
 
     public Media(Action<string> log, Config cfg, Func<string, string> title)
@@ -89,7 +89,7 @@ internal class Media
             if (why != lastWhy) log(why == null ? "media: playing" : "media: paused (" + why + ")");
             lastWhy = why;
             bool on = why == null;
-            if (on && (output == null || played && output.PlaybackState == PlaybackState.Stopped))
+            if (on && (output == null || reader.Position > 0 && output.PlaybackState == PlaybackState.Stopped))
             {
                 if (output != null) index++;      // the song is over: the next, round the list
                 Open();
@@ -101,7 +101,6 @@ internal class Media
                 else
                 {
                     output.Play();
-                    played = true;
                     ShowTitle();
                 }
             }
@@ -137,7 +136,6 @@ internal class Media
                 reader = new AudioFileReader(songs[index]);
                 output = new WaveOutEvent();
                 output.Init(reader);
-                played = false;
                 return;
             }
             catch (Exception ex)
