@@ -42,7 +42,7 @@ namespace GTA
             {
                 var words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 int eq = Array.IndexOf(words, "=");
-                if (words.Length == 0 || words[0].StartsWith("#")) continue;
+                if (words.Length == 0) continue;
                 if (eq > 0) Function.Answers[string.Join(" ", words, 0, eq)] = string.Join(" ", words, eq + 1, words.Length - eq - 1);
                 else if (words[0] == "wait" && words.Length == 2) Run(int.Parse(words[1]));
                 else if (words[0] == "key" && words.Length == 2) foreach (var s in scripts) s.RaiseKey((Keys)Enum.Parse(typeof(Keys), words[1], true));
