@@ -150,8 +150,8 @@ public class KYou : Script {
 		bool faded = B(IS_SCREEN_FADED_OUT);
 		bool down = !Function.Call<bool>(IS_PLAYER_PLAYING, Function.Call<int>(PLAYER_ID));
 		bool phone = B(IS_MOBILE_PHONE_CALL_ONGOING);
-		bool speech = B(IS_SCRIPTED_CONVERSATION_ONGOING);
-		bool ambient = Function.Call<bool>(IS_ANY_SPEECH_PLAYING, ped);
+		bool conversation = B(IS_SCRIPTED_CONVERSATION_ONGOING);
+		bool speech = Function.Call<bool>(IS_ANY_SPEECH_PLAYING, ped);
 		// The game draws the radio-wheel HUD even with it switched off; holding
 		// the wheel key is the clean signal.
 		wheel = inVeh && Function.Call<bool>(IS_CONTROL_PRESSED, 0, INPUT_VEH_RADIO_WHEEL);
@@ -180,7 +180,7 @@ public class KYou : Script {
 			!pauseMenu && !loading && !cutscene && !switching && !faded && !down &&
 			now - tunedAt >= cfg.TuneInDelayMs;
 		media.SetWant(want);
-		media.SetDuck(phone || speech);
+		media.SetDuck(phone || conversation);
 
 		// Direct controller keys. Applied to our player only, the game's own
 		// radio wheel is untouched and stays for other stations.
@@ -198,8 +198,8 @@ public class KYou : Script {
 		string flags = "veh=" + I(inVeh) + " station=" + (station == "" ? "-" : station) +
 			" radio=" + I(hasRadio) + " pause=" + I(pauseMenu) + " load=" + I(loading) +
 			" cut=" + I(cutscene) + " switch=" + I(switching) + " fadedOut=" + I(faded) +
-			" down=" + I(down) + " phone=" + I(phone) + " conversation=" + I(speech) +
-			" speech=" + I(ambient) + " wheel=" + I(wheel) + " wheelHud=" + I(wheelHud) +
+			" down=" + I(down) + " phone=" + I(phone) + " conversation=" + I(conversation) +
+			" speech=" + I(speech) + " wheel=" + I(wheel) + " wheelHud=" + I(wheelHud) +
 			" engine=" + I(engine);
 		if (flags != lastFlags) { Log("STATE " + flags); lastFlags = flags; }
 
