@@ -116,7 +116,7 @@ internal class Config
         Keys k;
         if (Symbols.TryGetValue(v, out k)) return k;
         if (v.Length == 1 && char.IsLetterOrDigit(v[0]))
-            return char.IsDigit(v[0]) ? (Keys)((int)Keys.D0 + (v[0] - '0')) : (Keys)char.ToUpperInvariant(v[0]);
+            return char.IsDigit(v[0]) ? Keys.D0 + (v[0] - '0') : (Keys)char.ToUpperInvariant(v[0]);
         if (Enum.TryParse(v, true, out k)) return k;
         return fallback;
     }
