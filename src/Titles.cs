@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using GTA.Native;
 
 /// <summary>
 /// The track titles, drawn as PNG banners for the HUD. One per title, capped
